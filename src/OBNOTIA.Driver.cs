@@ -128,7 +128,7 @@ try{vault.Save(key,state);return true;}catch{Tell("기기에 저장하지 못했
 /// The busy flag makes actions single-flight, so a second click or timer tick during a call is
 /// dropped, and finally always clears it.
 /// </summary>
-async void Run(Func<Task> task,bool silent=false){if(busy)return;busy=true;Catch(false);try{await task();}catch(NoSignal){Tell("인터넷 연결을 확인해 주세요.");}catch(Notice n){Tell(n.Message);}catch(Declined d){if(d.Code==401)Expire();else Tell(d.Message);}catch(Exception ex){Tell("처리하지 못했습니다. 오류상황기록을 확인한 뒤 같은 번호로 다시 시도하세요.  "+AppFault.Record("driver",ex));}finally{busy=false;}}
+async void Run(Func<Task> task,bool silent=false){if(busy)return;busy=true;try{Catch(false);await task();}catch(NoSignal){Tell("인터넷 연결을 확인해 주세요.");}catch(Declined d){if(d.Code==401)Expire();else Tell(d.Message);}catch(Notice n){Tell(n.Message);}catch(Exception ex){Tell("처리하지 못했습니다. 오류상황기록을 확인한 뒤 같은 번호로 다시 시도하세요.  "+AppFault.Record("driver",ex));}finally{busy=false;}}
 /// <summary>
 /// api and state are cleared before the login page is shown so timer ticks stop at once. Only the
 /// session entry is erased, and the per-driver state stays in the vault.
@@ -167,7 +167,7 @@ if(change.Visibility==Visibility.Visible&&next.Password!=confirm.Password){Tell(
 try{var client=new Api(officePractice,null);if(change.Visibility==Visibility.Visible)await client.Change(name.Text,pass.Password,next.Password);
 // The previous client is disposed and replaced only after Open succeeds; a 409 whose text asks for
 // a password change switches to ChangePage instead of showing the message.
-var taken=await client.Open(name.Text,pass.Password,remember.IsChecked==true);api?.Dispose();api=client;await Begin();}catch(Declined d){if(d.Code==409&&d.Text.Contains("비밀번호 변경이 필요"))ChangePage();else Tell(d.Message);}finally{login.IsEnabled=true;}},true);login.IsDefault=true;login.MinHeight=56;login.FontSize=19;
+var taken=await client.Open(name.Text,pass.Password,remember.IsChecked==true);api?.Dispose();api=client;vault.Save("session",taken);await Begin();}catch(Declined d){if(d.Code==409&&d.Text.Contains("비밀번호 변경이 필요"))ChangePage();else Tell(d.Message);}finally{login.IsEnabled=true;}},true);login.IsDefault=true;login.MinHeight=56;login.FontSize=19;
 // expose practice path.
 var heading=Text("기사 로그인",26,Ink,true);heading.Margin=new Thickness(4,2,4,15);
 var practice=Flat("수거 연습하기",null,Green);
@@ -181,6 +181,7 @@ foreach(Button option in choices.Children)option.Click+= (s,e)=>practice.Content
 // Hiding the change section empties both new-password boxes, so a later plain sign-in fails the
 // visibility checks rather than sending stale values.
 change.IsVisibleChanged+= (s,e)=>{if(change.Visibility!=Visibility.Visible){next.Password="";confirm.Password="";}};
+void ChangePage(){change.Visibility=Visibility.Visible;Tell("비밀번호 변경이 필요합니다. 새 비밀번호를 두 번 입력하세요.");next.Focus();}
 var column=Stack(heading,Text("기사 아이디",16,Soft,false),name,Text("비밀번호",16,Soft,false),pass,change,remember,login,practice,choices);
 var card=Box(column,White,26);
 Image home=Picture("logo.png",148);home.HorizontalAlignment=HorizontalAlignment.Left;

@@ -85,6 +85,14 @@ class Visit {
     /// The daily-round segment appears only when dailyRound is positive; day and vehicle are always
     /// included.
     /// </summary>
+    /// <summary>
+    /// History keeps the stops that were tried: done, or no longer open (held or cancelled).
+    /// </summary>
+    internal bool Attempted { get { return Done || visitState != "open"; } }
+    /// <summary>
+    /// Bins the counting page marks done; kept on the device only while the page is open.
+    /// </summary>
+    internal readonly HashSet<int> done = new HashSet<int>();
     internal string Trip { get { return day + (dailyRound > 0 ? "  ·  " + dailyRound + "회차" : "") + "  ·  " + vehicle; } }
 }
 class Board { public Info[] drivers; public Visit[] stops; public long[] purgedStops; public Product[] products; public string driverSignatureId; }
@@ -96,6 +104,13 @@ class Draft {
     public long version;
     public List<Line> lines = new List<Line>();
     public string handoverName = "";
+    /// <summary>
+    /// The trimmed name the saved signature was made for; backup keeps the previous handover's
+    /// name, which usePrevious goes back to.
+    /// </summary>
+    public string approvedHandoverName;
+    internal void ClearSignature() { ink = null; approvedHandoverName = null; }
+    internal void usePrevious() { reuse = true; handoverName = backup; ClearSignature(); }
     internal int Count(int site, string id) { var x = lines.Find(l => l.site == site && l.product == id); return x == null ? 0 : x.qty; }
     /// <summary>
     /// Quantities outside 0..9999 are ignored silently. Zero removes the line. Any existing line
@@ -112,7 +127,7 @@ class Draft {
     /// </summary>
     internal static Draft For(Visit v) { return new Draft{ receipt = v.receipt, version = v.editVersion, reuse = v.previousHandover != null
         && v.previousHandover.autoReuse && !v.Done,
-        handoverName = v.previousHandover != null && v.previousHandover.autoReuse ? v.previousHandover.name : "",
+        handoverName = v.previousHandover != null && v.previousHandover.autoReuse ? v.previousHandover.name : "", backup = v.previousHandover == null ? null : v.previousHandover.name,
         lines = (v.collected ?? new Collected[0]).Select(l => new Line{site=l.site,product=l.id,qty=l.qty}).ToList(), zero = v.Done && v.units == 0 }; }
     /// <summary>
     /// Merges the saved and drafted quantities by (site, product), ordered by site. Only differing
@@ -157,7 +172,7 @@ class Draft {
 }
 class Reply { public int driver; public bool mustChange; public string id, status, error; }
 class Notice : Exception { internal Notice(string message) : base(message) { } }
-class Declined : Notice { public int Code; public Declined(int code, string message) : base(message) { Code = code; } }
+class Declined : Notice { public int Code; public Declined(int code, string message) : base(message) { Code = code; } internal string Text { get { return Message; } } }
 class Login { public int driver; public string token; public long expires; public bool practice; }
 class Api : IDisposable {
     private readonly HttpClient client;
@@ -171,7 +186,8 @@ class Api : IDisposable {
     /// API path.
     /// </summary>
     internal Api(bool practice, Login previous = null) {
-        origin = "https://collect.example" + (practice ? "/practice" : "");
+        // The OBNOTIA_ORIGIN environment setting points the app at another office server.
+        origin = (Environment.GetEnvironmentVariable("OBNOTIA_ORIGIN") ?? "https://collect.example").TrimEnd('/') + (practice ? "/practice" : "");
         // Redirects are not followed, so a 3xx response counts as not successful in Call and
         // becomes a Declined.
         client = new HttpClient(new HttpClientHandler{CookieContainer = jar, AllowAutoRedirect = false}){Timeout = TimeSpan.FromSeconds(12)};
@@ -229,6 +245,17 @@ class Api : IDisposable {
         if (User.driver <= 0 || cookie == null) throw new Notice("로그인을 완료하지 못했습니다.");
         User.token = cookie.Value; User.expires = DateTime.UtcNow.AddDays(29).Ticks;
         return true;
+    }
+    /// <summary>
+    /// Signs in unless Change already did; a required password change is refused as a 409. The
+    /// login to keep for the next start is returned when remember is set, otherwise null.
+    /// </summary>
+    internal async System.Threading.Tasks.Task<Login> Open(string login, string password, bool remember) {
+        if (User.driver <= 0 && !await SignIn(login, password, null)) throw new Declined(409, "비밀번호 변경이 필요합니다.");
+        return remember ? User : null;
+    }
+    internal async System.Threading.Tasks.Task Change(string login, string password, string next) {
+        if (!await SignIn(login, password, next)) throw new Declined(409, "비밀번호 변경이 필요합니다.");
     }
     /// <summary>
     /// Unacknowledged queue items are reported 150 at a time as "stop:round" in a header. Each page
@@ -313,7 +340,7 @@ static class Catalog {
     internal static Board Demo() {
         var board = new Board { drivers = new[] { new Info { name = "연습" } }, products = Items.Values.Select(t => new Product { id = t[0], name = t[1] }).ToArray() };
         // Five practice stops dated today; only the first has two sites.
-        board.stops = Enumerable.Range(1, 5).Select(i => new Visit { id = i, round = 1, position = i, sites = i == 1 ? 2 : 1, name = new[] { "푸른마을 1단지", "햇살아파트", "한빛마을 3단지", "강변아파트", "늘봄마을" }[i - 1], region = i < 4 ? "청주시" : "여주시", day = DateTime.Now.ToString("yyyy-MM-dd"), vehicle = "연습 차량", address = "가상 수거처" }).ToArray();
+        board.stops = Enumerable.Range(1, 5).Select(i => new Visit { id = i, round = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), position = i, sites = i == 1 ? 2 : 1, name = new[] { "푸른마을 1단지", "햇살아파트", "한빛마을 3단지", "강변아파트", "늘봄마을" }[i - 1], region = i < 4 ? "청주시" : "여주시", day = DateTime.Now.ToString("yyyy-MM-dd"), vehicle = "연습 차량", address = "가상 수거처" }).ToArray();
         return board;
     }
 }

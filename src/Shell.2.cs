@@ -5,7 +5,7 @@
  * correction. Screens read from `board` (stops from the server) and `state` (local drafts and the
  * send queue), and they keep per-mode scroll and search positions in `current` and `calendar`. The
  * `history` flag and `chosen` decide which list `Home` builds. A correction passes through
- * `ReviewEdit`, then `SignGate`, then `HoldForSignature`, then `SendVisit`, so the draft is saved
+ * `ReviewEdit`, then `SignGate`, then `Keep`, then `SendVisit`, so the draft is saved
  * before it is sent.
  */
 using Microsoft.Win32;
@@ -86,26 +86,26 @@ namespace Obnotia.Driver
             outer.Margin = new Thickness(14, 7, 14, 4);
             var visits = Stack();
             var search = Input(page.query);
-            var searchBox = SearchField(search, "수거처명 또는 주소 검색", delegate { Show(); });
+            var searchBox = SearchField(search, "수거처명 또는 주소 검색", delegate { search.Text = ""; });
             if (history)
             {
-                var dateButton = Btn(Inline(Glyph("Calendar", Green), Text(chosen.ToString("yyyy년 M월 d일"), 18, Ink, true)), delegate { SelectDay(delegate { Show(); }); });
+                var dateButton = Btn(Inline(Glyph("Calendar", Green), Text(chosen.ToString("yyyy년 M월 d일"), 18, Ink, true)), delegate { SelectDay(delegate { Home(); }); });
                 AutomationProperties.SetName(dateButton, "달력 열기");
-                var pager = Inline(Flat("‹ 전날", delegate { chosen = chosen.AddDays(-1); Show(); }, Green),
+                var pager = Inline(Flat("‹ 전날", delegate { chosen = chosen.AddDays(-1); Home(); }, Green),
                     dateButton,
-                    Flat("다음 날 ›", delegate { chosen = chosen.AddDays(1); Show(); }, Green),
-                    Btn("오늘", delegate { chosen = DateTime.Parse(Today); Show(); }));
+                    Flat("다음 날 ›", delegate { chosen = chosen.AddDays(1); Home(); }, Green),
+                    Btn("오늘", delegate { chosen = DateTime.Parse(Today); Home(); }));
                 pager.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
                 Add(outer, pager);
             }
             // Unix seconds of midnight at the start of `Today` at UTC+9. For example, 00:00 at
             // +09:00 is 15:00 UTC of the previous day.
             var todayStart = new DateTimeOffset(DateTime.SpecifyKind(DateTime.Parse(Today), DateTimeKind.Unspecified), TimeSpan.FromHours(9)).ToUnixTimeSeconds();
-            // History keeps attempted stops from rounds before today. The visit list keeps rounds
+            // History keeps attempted stops of the chosen day from rounds before today. The visit list keeps rounds
             // from seven days before today onward (7 × 86400 = 604800 seconds), and `Math.Max`
             // keeps that lower bound at 1 or more.
             var active = board.stops.Where(v => history
-                ? v.round < todayStart && v.Attempted
+                ? v.round < todayStart && v.Attempted && v.day == chosen.ToString("yyyy-MM-dd")
                 : v.round >= Math.Max(1, todayStart - 7 * 86400))
                 .OrderBy(v => v.day).ThenBy(v => v.round).ThenBy(v => v.position).ToList();
             // Only stops still in the "open" visit state count toward the summary totals. Held or
@@ -113,7 +113,7 @@ namespace Obnotia.Driver
             var work = active.Where(v => v.visitState == "open").ToList();
             System.Windows.UIElement summary = history
                 ? (System.Windows.UIElement)Box(Pair(Text("수거 완료 " + work.Count(v => v.Done) + "곳", 18, Ink, true), Text("총 " + work.Sum(v => v.units) + "대", 20, Green, true)), Pale, 12)
-                : Overview(work.Count, work.Count(v => v.Done), work.Count(v => v.Plan != State.Confirmed), work.Sum(v => v.units));
+                : Overview(work.Count, work.Count(v => v.Done), work.Count(v => !v.Done && Waiting(v) == null), work.Sum(v => v.units));
             Add(outer, searchBox);
             var result = Text("", 16, Green, true);
             result.Margin = new Thickness(6, 6, 6, 2);
@@ -214,7 +214,7 @@ namespace Obnotia.Driver
             date.KeyDown += delegate (object s, KeyEventArgs a) { if (a.Key == Key.Enter) choose(); };
             var body = Frame(new Border(), calendar, Pair(date, Btn("이 날짜 보기", choose, true)));
             body.MaxWidth = 490; body.VerticalAlignment = VerticalAlignment.Center;
-            Screen("수거 날짜 선택", body, delegate { Show(); });
+            Screen("수거 날짜 선택", body, delegate { Home(); });
         }
         private void Profile()
         {
@@ -387,19 +387,84 @@ namespace Obnotia.Driver
             var total = changed == v.units ? "총 " + v.units + "대 유지" : "총 " + v.units + "대  →  " + changed + "대";
             var summary = Stack(Text(ShortName(v), 21, Ink, true), Text(total, 21, Green, true),
                 Text(measured ? "무게를 등록한 수거처예요. 사무실 승인 후 반영됩니다." : "저장하면 사무실에 바로 반영됩니다.", 17, Soft));
-            var actions = RowAligned(Btn("다시 보기", delegate { Show(); }),
+            var actions = RowAligned(Btn("다시 보기", delegate { Detail(v, t); }),
                 Btn(measured ? "요청 보내기" : "수정 확정", delegate
                 {
-                    // Order matters here. The signature gate runs first. `HoldForSignature` then
-                    // saves the draft as held, so a failed send leaves it resumable from the list.
-                    // Only after that does `SendVisit` run as an edit.
+                    // Order matters here. The signature gate runs first. `Keep` then saves the
+                    // draft, so a failed send leaves it on the device. Only after that does
+                    // `SendVisit` run as an edit.
                     if (!SignGate(t)) return;
-                    if (busy || Waiting(v) != null || !HoldForSignature(v, t)) return;
+                    if (busy || Waiting(v) != null || !Keep(v, t)) return;
                     Run(async delegate { if (await SendVisit(v, t, true)) Home(); }, true);
                 }, true));
             var body = Frame(summary, Scroll(ChangeRows(changedRows)), actions);
             body.MaxWidth = 760;
-            Screen("수정 내용 확인", body, delegate { Show(); });
+            Screen("수정 내용 확인", body, delegate { Detail(v, t); });
+        }
+        private void ShowHistory()
+        {
+            history = true;
+            Home();
+        }
+        private void Visits(StackPanel panel, List<Visit> list)
+        {
+            foreach (var v in list) Add(panel, VisitButton(v));
+        }
+        private void RoundList(StackPanel panel, List<Visit> list)
+        {
+            // One fold per round, headed by its trip line. `expanded` keeps the rounds folded
+            // open in this mode, so each stays as the driver left it.
+            foreach (var round in list.GroupBy(v => v.round))
+            {
+                var id = round.Key;
+                var visits = Stack();
+                Visits(visits, round.ToList());
+                var fold = (StackPanel)Fold(round.First().Trip + "  ·  " + round.Count() + "곳", visits, current.expanded.Contains(id));
+                ((Button)fold.Children[0]).Click += delegate { if (!current.expanded.Remove(id)) current.expanded.Add(id); };
+                Add(panel, fold);
+            }
+        }
+        private void Queue(StackPanel panel)
+        {
+            // While entries are unsent, one row with their count opens the queue page.
+            var unsent = Unsent.Count();
+            if (unsent == 0) return;
+            var row = Btn(Pair(Inline(Glyph("Clock", Red), Text("보낼 내역 " + unsent + "건", 18, Red, true)), Glyph("Arrow", Soft, 18)), QueuePage);
+            row.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
+            row.BorderBrush = Color(LineColor);
+            Add(panel, row);
+        }
+        /// <summary>
+        /// A correction needs the driver signature, practice aside; without it the driver is told
+        /// and may register it now.
+        /// </summary>
+        private bool SignGate(Draft t)
+        {
+            if (Demo || !string.IsNullOrEmpty(board.driverSignatureId)) return true;
+            if (Confirm("수량 수정은 기사 서명을 등록한 뒤 보낼 수 있어요. 지금 등록할까요?")) DriverSign();
+            else Tell("기사 서명을 등록하고 보내 주세요.");
+            return false;
+        }
+        /// <summary>
+        /// Sends the draft through the queue and `Sync`, as `Submit` does; true once the office
+        /// took it. A refusal stays on the queue with its error. Practice alone applies the counts
+        /// to the visit on the device.
+        /// </summary>
+        private async System.Threading.Tasks.Task<bool> SendVisit(Visit v, Draft t, bool edit)
+        {
+            var body = t.Request(board, v);
+            if (Demo)
+            {
+                v.units = t.lines.Sum(l => l.qty);
+                v.collected = t.lines.Select(l => new Collected { id = l.product, site = l.site, qty = l.qty }).ToArray();
+                state.drafts.Remove(v.id.ToString());
+                return true;
+            }
+            var item = new Pending { body = body, stop = v.id, round = v.round, title = v.WorkName + "  " + v.day + "   " + v.name, edit = edit };
+            state.queue.Add(item);
+            if (!Keep(v, t)) { state.queue.Remove(item); return false; }
+            await Sync(false);
+            return !state.queue.Contains(item);
         }
         private static StackPanel ChangeRows(ChangeRow[] changes)
         {

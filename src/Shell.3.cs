@@ -103,7 +103,7 @@ partial class Shell : Window
             // products and 6 units.
             int reused = t.lines.Select(l => l.product).Distinct().Count(), units = t.lines.Sum(l => l.qty);
             var summary = Text(reused + "품목   ·   총 " + units + "대", 19, Green, true);
-            var btn = Btn(v.Done ? "품목 수정" : "품목 등록", () => Items(v, t, scroll), true);
+            var btn = Btn(v.Done ? "품목 수정" : "품목 등록", () => Items(v, t), true);
             btn.MinWidth = 146; btn.MinHeight = 56;
             btn.FontSize = 18;
             var col = Stack(Inline(Glyph("Box", Green), Text("수거 품목", 17, Ink, true)), edit ? Pair(summary, btn) : (UIElement)summary);
@@ -190,7 +190,7 @@ partial class Shell : Window
                 Add(foot, Btn("나중에 전송", () => Submit(v, t, true)));
             if (v.Done)
             {
-                var review = Btn("수정 내용 확인", () => ConfirmChanges(v, t), true);
+                var review = Btn("수정 내용 확인", () => ReviewEdit(v, t), true);
                 // Review is enabled only when the draft differs from the saved record; otherwise
                 // the guidance line is overridden with a hint.
                 review.IsEnabled = t.Changes(board, v).Length > 0;
@@ -238,6 +238,17 @@ partial class Shell : Window
             await api.Call<Reply>(api.Path + "/visit-state", Json.Write(new { stopId = v.id, version = v.visitVersion, state = status }));
             v.visitState = status; v.visitVersion++; Save(); await Sync(false);
         });
+    }
+
+    /// <summary>
+    /// Checks the draft, then asks the driver to confirm the visit, its total and the handover
+    /// name before it is sent at once.
+    /// </summary>
+    void ConfirmScope(Visit v, Draft t)
+    {
+        try { t.Request(board, v); }
+        catch (Notice n) { Tell(n.Message); return; }
+        if (Confirm(ShortName(v) + "\n총 " + t.lines.Sum(l => l.qty) + "대  ·  인계자 " + t.handoverName.Trim() + "\n\n수거 완료로 사무실에 보낼까요?")) Submit(v, t, false);
     }
 
     /// <summary>
@@ -406,10 +417,10 @@ partial class Shell : Window
         // gives 390); it is set only when it changes by half a unit or more.
         frame.SizeChanged += (s, e) => { if (Math.Abs(frame.MinHeight - Math.Floor(Math.Min(660, Math.Max(260, e.NewSize.Width * 195 / 780)))) >= .5) frame.MinHeight = Math.Floor(Math.Min(660, Math.Max(260, e.NewSize.Width * 195 / 780))); };
         // A downward scroll while the pad holds at most one stroke clears the pad and the draft's
-        // signature.
-        scroll.ScrollChanged += (s, e) => { if (e.VerticalChange > 0 && pad.Strokes.Count <= 1) { pad.Strokes.Clear(); t.ClearSignature(); } };
+        // signature; a saved signature shown on the preview stays.
+        scroll.ScrollChanged += (s, e) => { if (e.VerticalChange > 0 && pad.Strokes.Count <= 1 && preview.Source == null) { pad.Strokes.Clear(); t.ClearSignature(); } };
         // Undo also rewrites the draft's ink from the remaining strokes.
-        var undo = Flat("한 획 취소", () => { if (pad.Strokes.Count > 0) pad.Strokes.RemoveAt(pad.Strokes.Count - 1); t.ink = StrokesData(pad); }, Soft);
+        var undo = Flat("한 획 취소", () => { if (pad.Strokes.Count > 0) pad.Strokes.RemoveAt(pad.Strokes.Count - 1); try { t.ink = StrokesData(pad); } catch (Notice) { t.ClearSignature(); } }, Soft);
         var clear = Flat("다시 쓰기", null, Green);
         var issue = Text("", 15, Red, true);
         StrokeCollection cleared = null;
@@ -428,23 +439,50 @@ partial class Shell : Window
         {
             DetachPress(sender, e);
         }
+        // Keeps a press on the pad from the scroll around it and from the name box's focus.
+        void DetachPress(object sender, InputEventArgs e)
+        {
+            if (name.IsKeyboardFocusWithin) FocusManager.SetFocusedElement(FocusManager.GetFocusScope(name), null);
+            scroll.PanningMode = PanningMode.None;
+        }
+        // The saved signature no longer matches: the pad and the draft's signature are cleared and
+        // the message (null: none) shows under the pad.
+        void Revoke(string message)
+        {
+            if (t.ink == null && pad.Strokes.Count == 0) return;
+            restoring = true; pad.Strokes.Clear(); restoring = false;
+            t.ClearSignature(); Reveal();
+            issue.Text = message ?? ""; issue.Visibility = message == null ? Visibility.Collapsed : Visibility.Visible;
+        }
+        // The draft holds the signature as a PNG: it shows locked on the preview, over an empty pad.
+        StrokeCollection DecodeInk(string ink)
+        {
+            preview.Source = ink == null ? null : Preview(ink);
+            badge.Visibility = ink == null ? Visibility.Collapsed : Visibility.Visible;
+            hint.Visibility = ink == null ? Visibility.Visible : Visibility.Collapsed;
+            return new StrokeCollection();
+        }
         pad.PreviewStylusDown += Claim;
         pad.PreviewMouseDown += Claim;
         // Capture loss marks the end of a stroke for both pen and mouse.
         pad.LostStylusCapture += (s, e) => Released(s, e.StylusDevice?.Id ?? 0);
         pad.LostMouseCapture += (s, e) => Released(s, e.MouseDevice?.GetHashCode() ?? 0);
-        pad.Strokes.StrokesChanged += (s, e) =>
+        StrokeCollectionChangedEventHandler changed = (s, e) =>
         {
             // Ignores changes made while restoring and events that add or remove nothing.
             if (restoring) return;
             if (e.Added.Count == 0 && e.Removed.Count == 0) return;
-            if (e.Removed.Count == 0 && !inkLocked && pad.Strokes.Count <= 1)
+            // A signature being drawn drops the saved data until the strokes are released; a
+            // stroke over a saved, locked signature revokes it.
+            if (!inkLocked)
             {
-                pad.Strokes.Clear(); t.ClearSignature();
+                t.ClearSignature();
                 issue.Visibility = Visibility.Collapsed; idle.Stop(); guide();
             }
-            else Revoke(t.ink == null ? null : "입력 과정에서 기존 서명이 끊겼습니다. 처음부터 다시 서명해 주세요.");
+            else Revoke("입력 과정에서 기존 서명이 끊겼습니다. 처음부터 다시 서명해 주세요.");
         };
+        // Reveal replaces the pad's collection, so the handler follows each new one.
+        pad.StrokesReplaced += (s, e) => { e.PreviousStrokes.StrokesChanged -= changed; e.NewStrokes.StrokesChanged += changed; };
 
         // Puts back any strokes held by the clear button, then loads the draft's ink under the
         // restoring flag and fits it to the pad.
@@ -459,10 +497,16 @@ partial class Shell : Window
         {
             // Does nothing while the left button is still down or a pen is still in use.
             if (Mouse.PrimaryDevice.LeftButton == MouseButtonState.Pressed || Stylus.CurrentStylusDevice != null) return;
+            scroll.PanningMode = PanningMode.VerticalOnly;
             if (pad.Strokes.Count == 0) return;
-            // With no saved ink yet, the strokes are reloaded and the guidance refresh is
-            // scheduled; with saved ink, a changed name revokes it.
-            if (t.ink == null) { Reveal(); idle.Start(); return; }
+            // With no saved ink yet, the strokes are stored with the name they were made for and
+            // the guidance refresh is scheduled; with saved ink, a changed name revokes it.
+            if (t.ink == null)
+            {
+                try { t.ink = StrokesData(pad); t.approvedHandoverName = name.Text.Trim(); }
+                catch (Notice n) { issue.Text = n.Message; issue.Visibility = Visibility.Visible; }
+                idle.Start(); return;
+            }
             if (name.Text.Trim() != t.approvedHandoverName) Revoke("기존 서명을 바꾸려면 새 서명을 완성한 뒤 ‘다시 쓰기’를 누르세요.");
         }
         // The clear button toggles: with strokes it saves a copy and clears; with none it restores
@@ -478,6 +522,11 @@ partial class Shell : Window
         Reveal();
         return Stack(Pair(Text("인계자 서명", 17, Ink, true), Inline(undo, clear)), frame, issue);
     }
+
+    /// <summary>
+    /// The signature for the draft from the pad: none for an empty pad, otherwise Encode's PNG.
+    /// </summary>
+    static string StrokesData(InkCanvas pad) { return pad.Strokes.Count == 0 ? null : Encode(pad); }
 
     /// <summary>
     /// Opens driver signing and returns to the profile screen afterwards.

@@ -3,8 +3,8 @@
  * buttons, text-box templates, a search field, a progress banner, fold-out sections and navigation
  * tiles. Two pages share one saved product order, `state.order`, read through `Sorted`: an order
  * editor that swaps tiles by tap or drag with an undo stack, and a per-bin counting page that
- * records quantities in a `Draft`, offers a keypad, per-bin reset and undo, and submits through
- * `api.Save`. Each page keeps its state in closures and rebuilds its panels through a `draw`
+ * records quantities in a `Draft`, offers a keypad, per-bin reset and undo, and keeps the draft
+ * through `Keep`. Each page keeps its state in closures and rebuilds its panels through a `draw`
  * delegate. A release watcher polls a published page when the window is activated and compares the
  * version it finds with the installed one.
  */
@@ -44,20 +44,29 @@ namespace Obnotia.Driver {
         /// Both edit templates are parsed once when the type initializes and are shared by every
         /// text or password box that uses them.
         /// </summary>
-        static readonly ControlTemplate TapTemplate, EntryTemplate = EditTemplate("TextBox"), PasswordTemplate = EditTemplate("PasswordBox");
+        static readonly ControlTemplate TapTemplate = (ControlTemplate)XamlReader.Parse(@"<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'
+        xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='Button'>
+          <Border x:Name='face' Background='{TemplateBinding Background}' BorderBrush='{TemplateBinding BorderBrush}' BorderThickness='1.3' CornerRadius='12' Padding='{TemplateBinding Padding}'>
+            <ContentPresenter HorizontalAlignment='{TemplateBinding HorizontalContentAlignment}' VerticalAlignment='Center'/>
+          </Border>
+          <ControlTemplate.Triggers>
+            <Trigger Property='IsPressed' Value='True'><Setter TargetName='face' Property='Opacity' Value='0.75'/></Trigger>
+            <Trigger Property='IsEnabled' Value='False'><Setter TargetName='face' Property='Opacity' Value='0.45'/></Trigger>
+          </ControlTemplate.Triggers>
+        </ControlTemplate>"), EntryTemplate = EditTemplate("TextBox"), PasswordTemplate = EditTemplate("PasswordBox");
         static readonly Dictionary<string,BitmapImage> artwork = new Dictionary<string,BitmapImage>();
         /// <summary>
         /// `NewRelease` reads capture group 1 of the single match as the version text, so the
         /// pattern must define that group.
         /// </summary>
-        static readonly Regex PublishedWindows;
-        static readonly HttpClient Releases;
-        static readonly Version Installed;
+        static readonly Regex PublishedWindows = new Regex(@"data-windows-version\s*=\s*[""'](\d+\.\d+\.\d+)[""']");
+        static readonly HttpClient Releases = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+        static readonly Version Installed = typeof(Shell).Assembly.GetName().Version;
         internal Vault vault;
         internal State state;
         internal Api api;
         bool busy, listOpen;
-        readonly DesktopShortcut shortcut = new DesktopShortcut();
+        readonly DesktopShortcut shortcut;
         bool offerShortcut;
         ContentControl releaseSlot;
         bool profileSlot;
@@ -94,6 +103,15 @@ namespace Obnotia.Driver {
             ["Driver Vehicle"] = "M3.5 16h9v-4h-6l-2-3h-3zM11.5 16h4l2 2h3v-3h-5m-4-3h8m-1 3a1 1 0 1 0 0 .01M6 16a1 1 0 1 0 0 .01M12 4l.7 2.1 2.2.4-1.6 1.6.4 2.2-1.7-1.1-1.7 1.1.4-2.2-1.6-1.6 2.2-.4z",
             ["Package"] = "M4 8.2L12 4l8 4.2v7.6l-8 4.2-8-4.2zm0 0l8 4.2 8-4.2M12 12.4V20m3.8-9.2l-8-4.2",
             ["Crane"] = "M6.6 18.8h4.3v-9h5.5v3h3.3v6.5h-2m-7.6-3.5H16m-2.2-3.2v3.2m-5.7 3.2v2M8.8 12.8h4.1l-4.8-5.6h-.5v.9m3.1-.9L7.8 18.9m5 0H8m3.5-9.2v4.8m.8 1l1.6-1.3 1.2 1.3 1.5-1.7 1.8 1.7 1.2-.7M18.2 16a.9.9 0 1 0 0 .01",
+            ["Account"] = "M12 12a4 4 0 1 0 0-8 4 4 0 0 0 0 8zm-7.5 8.5c1-3.6 3.6-5.5 7.5-5.5s6.5 1.9 7.5 5.5",
+            ["Arrow"] = "M9 5l7 7-7 7",
+            ["Back"] = "M15 5l-7 7 7 7",
+            ["Box"] = "M3.5 7.5L12 3l8.5 4.5v9L12 21l-8.5-4.5zM3.5 7.5L12 12l8.5-4.5M12 12v9",
+            ["Calendar"] = "M4 6h16v14H4zM4 10h16M8 3v5M16 3v5",
+            ["Clock"] = "M12 21a9 9 0 1 0 0-18 9 9 0 0 0 0 18zM12 7v5l3.5 2",
+            ["Pin"] = "M12 21s-6.5-6.2-6.5-11a6.5 6.5 0 0 1 13 0c0 4.8-6.5 11-6.5 11zm0-8.5a2.5 2.5 0 1 0 0-5 2.5 2.5 0 0 0 0 5z",
+            ["Refresh"] = "M19.5 12a7.5 7.5 0 1 1-2.2-5.3M19.5 4v4.5H15",
+            ["Sign"] = "M3 17c3-6 5-6 6-3s2 3 4-1 3-3 4 0M3 21h18M16 3l4 4-8 8h-4v-4z",
             ["Bell"] = "M15.4 18.2v.4a3.4 3.4 0 0 1-6.8 0v-.4m-6 0h16.4c-2-2.3-2.7-4.6-2.8-8V8.9a5.4 5.4 0 0 0-10.8 0V10c0 3.4-.8 5.7-2.8 8.2z"
         };
 
@@ -435,12 +453,12 @@ namespace Obnotia.Driver {
             // The snapshot is pushed first, so resetting to the board's own order can itself be
             // undone.
             reset.Click += (_,__) => { changes.Push((ids.ToArray(), cat, grid.VerticalOffset)); ids = board.products.Select(p => p.id).ToList(); selection = null; draw(0); };
-            saveDone.Click += (_,__) => { state.order = ids.ToList(); api.Persist(); Notice("저장했습니다."); back(); };
+            saveDone.Click += (_,__) => { state.order = ids.ToList(); Save(); back(); Tell("저장했습니다."); };
             var foot = new UniformGrid { Rows = 1 };
             foreach(var a in new[]{reset,undoOrder,saveDone}) { a.MinHeight = 54; Add(foot, a); }
             draw(0);
             // Persists on leaving only when the working order differs from the saved one.
-            Func<bool> leave = () => { if(!ids.SequenceEqual(state.order)) { state.order = ids.ToList(); api.Persist(); } return true; };
+            Func<bool> leave = () => { if(!ids.SequenceEqual(state.order)) { state.order = ids.ToList(); Save(); } return true; };
             Screen("품목 순서", Frame(Stack(Box(tabs, White, 2), Box(help, Pale, 8)), body, foot), back, "", leave);
         }
         /// <summary>
@@ -628,19 +646,13 @@ namespace Obnotia.Driver {
             topLine.Children.Add(searchBox);
             binLabel.Margin = new Thickness(6,0,14,0);
             var head = Stack(topLine, Box(tabs, White, 2));
-            // Submits the draft once `current.CanSubmit` allows it and nothing is busy. Each line
-            // must have a bin in range, a quantity of 1–9999 and a code in `Catalog.Codes`. Lines
-            // for the same product in a bin are summed: 6000 plus 5000 makes 11000 and is
-            // rejected. Any rejection clears busy and returns before saving.
-            Button next = Btn("등록 완료", () => { if(!current.CanSubmit(v.count) || busy) return;
-                Busy(true,"등록"); string key=v.UploadKey; var data=new Dictionary<int,Dictionary<string,int>>(); foreach(var x in t.lines) { if(x.site<1 || x.site>v.sites || x.qty<1 || x.qty>9999 || !Catalog.Codes.ContainsKey(x.product)) { Busy(false); Notice("등록할 수 없으니 다시 확인하세요."); return; } if(!data.ContainsKey(x.site)) data[x.site]=new Dictionary<string,int>(); Dictionary<string,int> bin=data[x.site]; int old=0; bin.TryGetValue(x.product,out old); bin[x.product]=old+x.qty; if(bin[x.product]>9999) { Busy(false); Notice("품목은 함당 9,999대를 넘길 수 없습니다."); return; } }
-                var save = api.Save(v.id, key, data);
-                // Both continuations run on the UI context, and each runs only for its own
-                // outcome. Success reports the save and calls `Upload()`. A fault caches the
-                // draft, ignoring errors from that step, reports the failure and calls
-                // `Upload("error")`. A cancelled save triggers neither.
-                save.ContinueWith(_ => { Busy(false); Notice("저장했습니다."); current=ListPosition.None; needUpload=true; Upload(); }, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext());
-                save.ContinueWith(x => { Busy(false); try { api.CacheAfterFailure(v,ItemsOf(t),x.Exception); } catch(Exception) { } Notice("자료를 저장하지 못했습니다."); current=ListPosition.None; needUpload=true; Upload("error"); }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
+            // Checks the draft once nothing is busy. Each line must have a bin in range, a quantity of
+            // 1–9999 and a code in `Catalog.Items`. Lines for the same product in a bin are summed:
+            // 6000 plus 5000 makes 11000 and is rejected. Any rejection returns before saving; on
+            // success the draft is kept and the visit page opens again with its totals.
+            Button next = Btn("등록 완료", () => { if(busy) return;
+                var data=new Dictionary<int,Dictionary<string,int>>(); foreach(var x in t.lines) { if(x.site<1 || x.site>v.sites || x.qty<1 || x.qty>9999 || !Catalog.Items.ContainsKey(x.product)) { Tell("등록할 수 없으니 다시 확인하세요."); return; } if(!data.ContainsKey(x.site)) data[x.site]=new Dictionary<string,int>(); Dictionary<string,int> bin=data[x.site]; int old=0; bin.TryGetValue(x.product,out old); bin[x.product]=old+x.qty; if(bin[x.product]>9999) { Tell("품목은 함당 9,999대를 넘길 수 없습니다."); return; } }
+                if(Keep(v, t)) Detail(v, t, "저장했습니다.");
             }, true);
             next.MinWidth = 135;
             next.FontSize = 18;
@@ -703,14 +715,14 @@ namespace Obnotia.Driver {
                     var add = ProductButton(item, () => {
                         if(line == null) t.lines.Add(new Line { site = site, product = item.id, qty = 1 });
                         else if(line.qty < 9999) line.qty++;
-                        t.lastSite = site; api.Persist(); draw(true); }, "1대 추가");
+                        t.lastSite = site; Keep(v, t); draw(true); }, "1대 추가");
                     // Applying a value replaces this product's lines in the bin, and 0 leaves
                     // none. Both apply and cancel rebuild the page with `Items`, which starts with
                     // empty per-bin undo snapshots.
                     var change = Flat(qty > 0 ? qty + "대" : "수량 입력", () => { t.lastSite = site; EnterQuantity(item, site, qty, n => {
                         t.lines.RemoveAll(l => l.site == site && l.product == item.id);
                         if(n > 0) t.lines.Add(new Line { site = site, product = item.id, qty = n });
-                        api.Persist(); Items(v, t); }, () => Items(v, t)); }, qty > 0 ? Green : Soft);
+                        Keep(v, t); Items(v, t); }, () => Items(v, t)); }, qty > 0 ? Green : Soft);
                     tile.Child = Stack(add, change);
                     tilePanel.Children.Add(tile);
                 }
@@ -730,10 +742,11 @@ namespace Obnotia.Driver {
                 FitProducts(tilePanel, grid);
                 grid.ScrollToVerticalOffset(offset);
             };
-            Screen(ShortName(v), page, Profile, "", null);
+            Screen(ShortName(v), page, () => Detail(v, t), "", null);
             draw(false);
         }
 
+        static Line Copy(Line line) { return new Line { site = line.site, product = line.product, qty = line.qty }; }
         internal static string NewRelease(string page, Version installed) {
             var found = PublishedWindows.Matches(page);
             Version published;
