@@ -517,6 +517,8 @@ partial class Shell : Window
             { cleared = pad.Strokes.Clone(); pad.Strokes.Clear(); t.ClearSignature(); clear.Content = "지운 서명 복구"; if (t.ink != null) Reveal(); }
             else if (cleared != null)
             { pad.Strokes.Add(cleared); FitInk(pad); try { t.ink = StrokesData(pad); } catch (Notice) { t.ClearSignature(); } cleared = null; clear.Content = "다시 쓰기"; }
+            // A saved signature shown locked on the preview has no strokes: clearing revokes it.
+            else if (t.ink != null) Revoke(null);
         };
         // Loads any ink already in the draft before the pad is shown.
         Reveal();
