@@ -55,6 +55,18 @@ public class OfficeTests : IDisposable {
     }
 
     [Fact]
+    public async Task HoldAndReopenNeedTheCurrentVisitVersion() {
+        var api = await SignedIn();
+        var v = (await api.Read()).stops.Single(s => s.id == 103);
+        await api.Call<Reply>(api.Path + "/visit-state", Json.Write(new { stopId = v.id, version = v.visitVersion, state = "held" }));
+        var stale = await Assert.ThrowsAsync<Declined>(() => api.Call<Reply>(api.Path + "/visit-state", Json.Write(new { stopId = v.id, version = v.visitVersion, state = "open" })));
+        Assert.Equal(409, stale.Code);
+        v = (await api.Read()).stops.Single(s => s.id == 103);
+        Assert.Equal("held", v.visitState);
+        Assert.True(v.Attempted);
+    }
+
+    [Fact]
     public async Task ReadDropsQueuedItemsWhoseStopIsGone() {
         var api = await SignedIn();
         var state = new State();
