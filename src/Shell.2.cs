@@ -68,7 +68,7 @@ namespace Obnotia.Driver
         private Border TabBar(MainTab selected)
         {
             var bar = new UniformGrid { Rows = 1 };
-            Add(bar, Nav("Truck", "방문 목록", () => Home(), selected == MainTab.Visits));
+            Add(bar, Nav("Truck", "방문 목록", () => { history = false; Home(); }, selected == MainTab.Visits));
             Add(bar, Nav("Calendar", "내 수거 이력", ShowHistory, selected == MainTab.History));
             var unsent = Unsent.Count();
             // The queue tab appears only while at least one entry has not been acknowledged, and
@@ -114,6 +114,7 @@ namespace Obnotia.Driver
             System.Windows.UIElement summary = history
                 ? (System.Windows.UIElement)Box(Pair(Text("수거 완료 " + work.Count(v => v.Done) + "곳", 18, Ink, true), Text("총 " + work.Sum(v => v.units) + "대", 20, Green, true)), Pale, 12)
                 : Overview(work.Count, work.Count(v => v.Done), work.Count(v => !v.Done && Waiting(v) == null), work.Sum(v => v.units));
+            Add(outer, summary);
             Add(outer, searchBox);
             var result = Text("", 16, Green, true);
             result.Margin = new Thickness(6, 6, 6, 2);
@@ -192,9 +193,8 @@ namespace Obnotia.Driver
             picker.SelectedDatesChanged += delegate
             {
                 var d = picker.SelectedDate;
-                // The text box follows the calendar only when the selected date exactly equals the
-                // calendar's display date.
-                if (d.HasValue && (d.Value - picker.DisplayDate).Duration() == TimeSpan.Zero)
+                // The text box follows the day selected on the calendar.
+                if (d.HasValue)
                 {
                     date.Text = d.Value.ToString("yyyy-MM-dd");
                     return;
@@ -207,9 +207,7 @@ namespace Obnotia.Driver
                 // input that does not round-trip is rejected with a format hint.
                 if (!DateTime.TryParseExact(date.Text.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d) || d.ToString("yyyy-MM-dd") != date.Text.Trim()) { Tell("YYYY-MM-DD 형식으로 입력해 주세요."); return; }
                 picker.SelectedDate = d;
-                // `chosen` and the callback change only when the display date matches. Otherwise
-                // the calendar just selects the day.
-                if ((d - picker.DisplayDate).Duration() == TimeSpan.Zero) { chosen = d; day(d); }
+                chosen = d; day(d);
             };
             date.KeyDown += delegate (object s, KeyEventArgs a) { if (a.Key == Key.Enter) choose(); };
             var body = Frame(new Border(), calendar, Pair(date, Btn("이 날짜 보기", choose, true)));
