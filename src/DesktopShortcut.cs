@@ -128,7 +128,7 @@ private bool CanUpdate(string old) {
 /// <summary>
 /// Create deletes this marker, so a later successful install makes offers possible again.
 /// </summary>
-internal void Dismiss() { File.WriteAllText(dismissed, "1"); }
+internal void Dismiss() { Directory.CreateDirectory(Path.GetDirectoryName(dismissed)); File.WriteAllText(dismissed, "1"); }
 private static string Hash(string file) {
     using (FileStream stream = File.OpenRead(file))
     using (SHA256 sha = SHA256.Create()) {

@@ -81,7 +81,7 @@ void FindShortcut(){try{shortcut.ShowLocation();}catch(Notice n){Profile();Tell(
 UIElement ShortcutOffer(){var strip=new Border{Background=Color(Pale),Padding=new Thickness(10,0,10,0)};
 var create=Flat(Inline(new Image{Source=Icon,Width=34,Height=34,Margin=new Thickness(0,0,9,0)},Text(shortcut.Exists?"바탕 화면 바로가기 업데이트":"바탕 화면에 바로가기 만들기",17,Green,true)),()=>CreateShortcut(),Green);
 AutomationProperties.SetName(create,"바탕 화면 바로가기");
-var no=Flat("닫기",()=>{offerShortcut=false;Home("");},Soft);strip.Child=Pair(create,no);return strip;
+var no=Flat("닫기",()=>{offerShortcut=false;shortcut.Dismiss();Home("");},Soft);strip.Child=Pair(create,no);return strip;
 }
 void ShowPage(UIElement page,string msg="",UIElement bar=null,bool offer=false,UIElement footer=null,bool profile=false){
 // A WPF element can have only one parent, so the notice banner is detached from its previous panel
@@ -154,7 +154,7 @@ var change=Stack(Text("새 비밀번호  ·  4자 이상",16,Ink,false),next,Tex
 change.Visibility=Visibility.Collapsed;
 var remember=new CheckBox{Content="자동 로그인",FontSize=17,VerticalContentAlignment=VerticalAlignment.Center,Padding=new Thickness(7,0,12,0),Margin=new Thickness(5,2,5,2),MinHeight=46};
 bool officePractice=false;
-Button login=null;login=Btn("로그인",async()=>{
+Button login=null;login=Btn("로그인",()=>Run(async()=>{
 // An ID under three characters after trimming, or one that still contains anything other than
 // digits, a–z, underscore or hyphen after lowercasing, stops the click before any request.
 if(name.Text.Trim().Length<3||new Regex("[^0-9a-z_-]").IsMatch(name.Text.Trim().ToLower(CultureInfo.InvariantCulture)))return;
@@ -164,10 +164,10 @@ if(pass.Password.Length<4)return;if(change.Visibility==Visibility.Visible&&(next
 // outcome.
 if(change.Visibility==Visibility.Visible&&next.Password!=confirm.Password){Tell("새 비밀번호가 같지 않습니다.");confirm.Focus();return;}login.IsEnabled=false;
 // The password change is awaited before Open, so a refused change throws and skips sign-in.
-try{var client=new Api(officePractice,null);if(change.Visibility==Visibility.Visible)await client.Change(name.Text,pass.Password,next.Password);
+Api client=null;try{client=new Api(officePractice,null);if(change.Visibility==Visibility.Visible)await client.Change(name.Text,pass.Password,next.Password);
 // The previous client is disposed and replaced only after Open succeeds; a 409 whose text asks for
 // a password change switches to ChangePage instead of showing the message.
-var taken=await client.Open(name.Text,pass.Password,remember.IsChecked==true);api?.Dispose();api=client;vault.Save("session",taken);await Begin();}catch(Declined d){if(d.Code==409&&d.Text.Contains("비밀번호 변경이 필요"))ChangePage();else Tell(d.Message);}finally{login.IsEnabled=true;}},true);login.IsDefault=true;login.MinHeight=56;login.FontSize=19;
+var taken=await client.Open(name.Text,pass.Password,remember.IsChecked==true);api?.Dispose();api=client;vault.Save("session",taken);await Begin();}catch(Declined d){if(d.Code==409&&d.Text.Contains("비밀번호 변경이 필요"))ChangePage();else Tell(d.Message);}finally{if(client!=api)client?.Dispose();login.IsEnabled=true;}}),true);login.IsDefault=true;login.MinHeight=56;login.FontSize=19;
 // expose practice path.
 var heading=Text("기사 로그인",26,Ink,true);heading.Margin=new Thickness(4,2,4,15);
 var practice=Flat("수거 연습하기",null,Green);
@@ -191,11 +191,11 @@ brand.Margin=new Thickness(20,11,20,11);
 var side=Stack(brand,trip);
 side.VerticalAlignment=VerticalAlignment.Center;
 var layout=new Grid();layout.ColumnDefinitions.Add(new ColumnDefinition());layout.ColumnDefinitions.Add(new ColumnDefinition());layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
-Add(layout,side);Add(layout,card);
+Add(layout,side);Grid.SetColumn(Add(layout,card),1);
 var shell=Box(layout,White,0);shell.VerticalAlignment=VerticalAlignment.Center;shell.HorizontalAlignment=HorizontalAlignment.Center;
 var view=Scroll(shell);
 // clamp login card to monitor width.
-view.SizeChanged+= delegate{const double width=1380;if(layout==null)return;double spare=Math.Max(0,view.ActualWidth-width-14);shell.Width=width;shell.Margin=new Thickness(spare/2,0,spare/2,0);};
+view.SizeChanged+= delegate{const double width=1380;if(layout==null)return;double spare=Math.Max(0,view.ActualWidth-width-14);shell.Width=Math.Min(width,Math.Max(0,view.ActualWidth-14));shell.Margin=new Thickness(spare/2,0,spare/2,0);};
 name.Loaded+= (s,e)=>name.Focus();ShowPage(view,msg,offer:true);
 }
 /// <summary>

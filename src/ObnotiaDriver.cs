@@ -193,7 +193,7 @@ class Api : IDisposable {
         client = new HttpClient(new HttpClientHandler{CookieContainer = jar, AllowAutoRedirect = false}){Timeout = TimeSpan.FromSeconds(12)};
         User = previous ?? new Login { practice = practice };
         if (previous != null) {
-            if (previous.driver <= 0 || previous.practice != practice || previous.expires <= DateTime.UtcNow.Ticks) throw new Notice("다시 로그인하세요.");
+            if (previous.driver <= 0 || previous.practice != practice || previous.expires <= DateTime.UtcNow.Ticks) { client.Dispose(); throw new Notice("다시 로그인하세요."); }
             var uri = new Uri(origin + Path);
             jar.Add(uri, new Cookie("obnotia-device", previous.token, uri.AbsolutePath) { Secure = uri.Scheme == "https", HttpOnly = true });
         }

@@ -131,7 +131,7 @@ namespace Obnotia.Driver
                 var term = search.Text.Trim();
                 // Matching is a plain `Contains` on the trimmed term against name or address. It
                 // does not fold letter case.
-                var shown = string.IsNullOrEmpty(term) ? active : active.Where(v => v.name.Contains(term) || v.address.Contains(term)).ToList();
+                var shown = string.IsNullOrEmpty(term) ? active : active.Where(v => v.name.Contains(term) || v.address?.Contains(term) == true).ToList();
                 // The visit list also renders the send queue above the rounds. History shows
                 // visits only.
                 if (history) Visits(visits, shown);

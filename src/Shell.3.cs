@@ -49,7 +49,7 @@ partial class Shell : Window
         page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         Add(page, topAct);
-        Add(page, right);
+        Grid.SetColumn(Add(page, right), 1);
         var scroll = Scroll(page);
         // Keeps the right column between 360 and 470 wide: at 1000 wide, 1000*.5-18 = 482 is
         // capped to 470; at 600 wide, 282 is raised to 360.

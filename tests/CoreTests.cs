@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Obnotia.Driver;
 using Xunit;
@@ -24,6 +25,16 @@ public class CoreTests {
         var stops = Catalog.Demo().stops;
         Assert.Equal(5, stops.Length);
         Assert.All(stops, v => Assert.True(v.round >= todayStart - 7 * 86400 && v.round >= todayStart));
+    }
+
+    [Fact]
+    public void DeclinedShortcutOfferIsRecordedBeforeAnyInstall() {
+        var data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var shortcut = new DesktopShortcut("OBNOTIA-Driver.exe", data, Path.GetTempPath(), new Version(1, 0, 0));
+        Assert.True(shortcut.ShouldOffer);
+        shortcut.Dismiss();
+        Assert.False(new DesktopShortcut("OBNOTIA-Driver.exe", data, Path.GetTempPath(), new Version(1, 0, 0)).ShouldOffer);
+        Directory.Delete(data, true);
     }
 
     [Fact]
