@@ -92,7 +92,7 @@ class Visit {
     /// <summary>
     /// Bins the counting page marks done; kept on the device only while the page is open.
     /// </summary>
-    internal readonly HashSet<int> done = new HashSet<int>();
+    internal readonly HashSet<int> doneSites = new HashSet<int>();
     internal string Trip { get { return day + (dailyRound > 0 ? "  ·  " + dailyRound + "회차" : "") + "  ·  " + vehicle; } }
 }
 class Board { public Info[] drivers; public Visit[] stops; public long[] purgedStops; public Product[] products; public string driverSignatureId; }
@@ -106,11 +106,11 @@ class Draft {
     public string handoverName = "";
     /// <summary>
     /// The trimmed name the saved signature was made for; backup keeps the previous handover's
-    /// name, which usePrevious goes back to.
+    /// name, which UsePrevious goes back to.
     /// </summary>
     public string approvedHandoverName;
     internal void ClearSignature() { ink = null; approvedHandoverName = null; }
-    internal void usePrevious() { reuse = true; handoverName = backup; ClearSignature(); }
+    internal void UsePrevious() { reuse = true; handoverName = backup; ClearSignature(); }
     internal int Count(int site, string id) { var x = lines.Find(l => l.site == site && l.product == id); return x == null ? 0 : x.qty; }
     /// <summary>
     /// Quantities outside 0..9999 are ignored silently. Zero removes the line. Any existing line
@@ -172,7 +172,7 @@ class Draft {
 }
 class Reply { public int driver; public bool mustChange; public string id, status, error; }
 class Notice : Exception { internal Notice(string message) : base(message) { } }
-class Declined : Notice { public int Code; public Declined(int code, string message) : base(message) { Code = code; } internal string Text { get { return Message; } } }
+class Declined : Notice { public int Code; public Declined(int code, string message) : base(message) { Code = code; } }
 class Login { public int driver; public string token; public long expires; public bool practice; }
 class Api : IDisposable {
     private readonly HttpClient client;
@@ -263,19 +263,19 @@ class Api : IDisposable {
     /// for stops on that page. With an empty queue the loop still makes one request.
     /// </summary>
     internal async System.Threading.Tasks.Task<Board> Read(State saved = null) {
-        var results = new HashSet<long>();
+        var purged = new HashSet<long>();
         Pending[] check = (saved == null ? null : saved.queue.Where(q => !q.acknowledged).ToArray()) ?? new Pending[0];
         int offset = 0; Board value;
         do {
             var page = check.Skip(offset).Take(150).ToArray(); var pending = string.Join(",", page.Select(q => q.stop + ":" + q.round));
             value = await Call<Board>(Path, null, pending);
             if (value.drivers == null || value.drivers.Length != 1 || value.products == null || value.stops == null) throw new HttpRequestException();
-            if (value.purgedStops != null) results.UnionWith(page.Select(q=>q.stop).Intersect(value.purgedStops));
+            if (value.purgedStops != null) purged.UnionWith(page.Select(q=>q.stop).Intersect(value.purgedStops));
             offset += page.Length;
         } while (offset < check.Length);
-        // saved is non-null here, because results can only fill when queue items were checked. The
+        // saved is non-null here, because purged can only fill when queue items were checked. The
         // purged list is set just for RemovePurged and then cleared so it never reaches callers.
-        if (results.Count > 0) { value.purgedStops = results.ToArray(); saved.RemovePurged(value, check); }
+        if (purged.Count > 0) { value.purgedStops = purged.ToArray(); saved.RemovePurged(value, check); }
         value.purgedStops = null; return value;
     }
     internal async System.Threading.Tasks.Task Send(Pending item) {

@@ -3,10 +3,10 @@
  * the visit list and its past-pickup history, the per-visit status button, a day picker, the
  * profile page, the queue of unsent entries, and the path from opening a visit to sending a count
  * correction. Screens read from `board` (stops from the server) and `state` (local drafts and the
- * send queue), and they keep per-mode scroll and search positions in `current` and `calendar`. The
- * `history` flag and `chosen` decide which list `Home` builds. A correction passes through
- * `ReviewEdit`, then `SignGate`, then `Keep`, then `SendVisit`, so the draft is saved
- * before it is sent.
+ * send queue), and they keep per-mode scroll and search positions in `listPosition` and
+ * `historyPosition`. The `history` flag and `chosen` decide which list `Home` builds. A correction
+ * passes through `ReviewEdit`, then `SignGate`, then `Keep`, then `SendVisit`, so the draft is
+ * saved before it is sent.
  */
 using Microsoft.Win32;
 using System;
@@ -31,15 +31,15 @@ namespace Obnotia.Driver
         private void RenderRelease()
         {
             // `stamp` ties a "later" dismissal to one version on one day. A new version or a new
-            // day makes the banner appear again. When `profileSlot` is set, the banner ignores the
+            // day makes the banner appear again. When `onProfile` is set, the banner ignores the
             // dismissal and offers no "later" button.
             if (releaseSlot == null) return;
             var version = availableRelease;
             var stamp = version + "@" + Today;
             releaseSlot.Content = null;
-            if (version == null || (!profileSlot && laterRelease == stamp)) return;
+            if (version == null || (!onProfile && laterRelease == stamp)) return;
             var row = Row();
-            if (!profileSlot) Add(row, Flat("나중에", delegate
+            if (!onProfile) Add(row, Flat("나중에", delegate
             {
                 laterRelease = stamp;
                 // A failed save is ignored. The dismissal still holds in memory through
@@ -60,8 +60,8 @@ namespace Obnotia.Driver
         {
             // Clears the scroll offset and search text of both modes, returns to the visit list,
             // and moves the history date back to today.
-            current = new ListPosition();
-            calendar = new ListPosition();
+            listPosition = new ListPosition();
+            historyPosition = new ListPosition();
             history = false;
             chosen = DateTime.Parse(Today);
         }
@@ -81,7 +81,7 @@ namespace Obnotia.Driver
         {
             // `page` is the saved position of the mode open at build time. Rows later restores the
             // scroll offset from it.
-            var page = history ? calendar : current;
+            var page = history ? historyPosition : listPosition;
             var outer = Stack();
             outer.Margin = new Thickness(14, 7, 14, 4);
             var visits = Stack();
@@ -123,8 +123,8 @@ namespace Obnotia.Driver
             var scroll = Scroll(visits);
             // Each mode keeps its own scroll offset and query. Switching modes therefore returns
             // to where that list was left.
-            scroll.ScrollChanged += delegate { (history ? calendar : current).offset = scroll.VerticalOffset; };
-            search.TextChanged += delegate { (history ? calendar : current).query = search.Text; Rows(); };
+            scroll.ScrollChanged += delegate { (history ? historyPosition : listPosition).offset = scroll.VerticalOffset; };
+            search.TextChanged += delegate { (history ? historyPosition : listPosition).query = search.Text; Rows(); };
             void Rows()
             {
                 visits.Children.Clear();
@@ -417,8 +417,8 @@ namespace Obnotia.Driver
                 var id = round.Key;
                 var visits = Stack();
                 Visits(visits, round.ToList());
-                var fold = (StackPanel)Fold(round.First().Trip + "  ·  " + round.Count() + "곳", visits, current.expanded.Contains(id));
-                ((Button)fold.Children[0]).Click += delegate { if (!current.expanded.Remove(id)) current.expanded.Add(id); };
+                var fold = (StackPanel)Fold(round.First().Trip + "  ·  " + round.Count() + "곳", visits, listPosition.expanded.Contains(id));
+                ((Button)fold.Children[0]).Click += delegate { if (!listPosition.expanded.Remove(id)) listPosition.expanded.Add(id); };
                 Add(panel, fold);
             }
         }

@@ -39,7 +39,7 @@ Board board { get { return state.board; } } bool Demo { get { return api==null; 
 /// the next day; chosen starts at midnight of that day.
 /// </summary>
 static string Today { get { return DateTime.UtcNow.AddHours(9).ToString("yyyy-MM-dd"); } } DateTime chosen=DateTime.Parse(Today);
-ListPosition current=new ListPosition(), calendar=new ListPosition();
+ListPosition listPosition=new ListPosition(), historyPosition=new ListPosition();
 /// <summary>
 /// The single notice banner is moved between pages rather than recreated, so messages survive page
 /// changes made in the same call.
@@ -88,7 +88,7 @@ void ShowPage(UIElement page,string msg="",UIElement bar=null,bool offer=false,U
 // before being framed again.
 timer.Stop();listOpen=false;if(notice.Parent is Panel surface)surface.Children.Remove(notice);
 UIElement body=offer&&offerShortcut?Frame(ShortcutOffer(),page):page;var content=Frame(notice,body,footer);
-releaseSlot=null;profileSlot=profile;
+releaseSlot=null;onProfile=profile;
 // The release strip appears on offer or profile pages, but on pages with a bar only for real,
 // non-practice accounts; in demo, short-circuiting keeps api.User from being read.
 if((offer||profile)&&(bar==null||(!Demo&&!api.User.practice))){releaseSlot=new ContentControl{HorizontalContentAlignment=HorizontalAlignment.Stretch};RenderRelease();content=Frame(releaseSlot,content);}
@@ -98,7 +98,7 @@ Image logo=Picture("logo.png",124);logo.Margin=new Thickness(0);
 AutomationProperties.SetName(logo,"OBNOTIA");
 // The logo goes home unless an action is running or canLeave refuses, and it resets history and
 // the list position.
-Button homeButton=Flat(logo,()=>{if(busy||canLeave!=null&&!canLeave())return;history=false;current=new ListPosition();Home("");},Green);
+Button homeButton=Flat(logo,()=>{if(busy||canLeave!=null&&!canLeave())return;history=false;listPosition=new ListPosition();Home("");},Green);
 homeButton.Margin=new Thickness(0,0,11,0);homeButton.Padding=new Thickness(4,0,4,0);homeButton.Cursor=System.Windows.Input.Cursors.Hand;
 homeButton.ToolTip="홈 · 방문 목록으로 이동";AutomationProperties.SetName(homeButton,"OBNOTIA 홈");
 Add(nav,homeButton);
@@ -128,7 +128,7 @@ try{vault.Save(key,state);return true;}catch{Tell("기기에 저장하지 못했
 /// The busy flag makes actions single-flight, so a second click or timer tick during a call is
 /// dropped, and finally always clears it.
 /// </summary>
-async void Run(Func<Task> task,bool silent=false){if(busy)return;busy=true;try{Catch(false);await task();}catch(NoSignal){Tell("인터넷 연결을 확인해 주세요.");}catch(Declined d){if(d.Code==401)Expire();else Tell(d.Message);}catch(Notice n){Tell(n.Message);}catch(Exception ex){Tell("처리하지 못했습니다. 오류상황기록을 확인한 뒤 같은 번호로 다시 시도하세요.  "+AppFault.Record("driver",ex));}finally{busy=false;}}
+async void Run(Func<Task> task,bool silent=false){if(busy)return;busy=true;try{RequireNetwork(false);await task();}catch(NoSignal){Tell("인터넷 연결을 확인해 주세요.");}catch(Declined d){if(d.Code==401)Expire();else Tell(d.Message);}catch(Notice n){Tell(n.Message);}catch(Exception ex){Tell("처리하지 못했습니다. 오류상황기록을 확인한 뒤 같은 번호로 다시 시도하세요.  "+AppFault.Record("driver",ex));}finally{busy=false;}}
 /// <summary>
 /// api and state are cleared before the login page is shown so timer ticks stop at once. Only the
 /// session entry is erased, and the per-driver state stays in the vault.
@@ -167,7 +167,7 @@ if(change.Visibility==Visibility.Visible&&next.Password!=confirm.Password){Tell(
 Api client=null;try{client=new Api(officePractice,null);if(change.Visibility==Visibility.Visible)await client.Change(name.Text,pass.Password,next.Password);
 // The previous client is disposed and replaced only after Open succeeds; a 409 whose text asks for
 // a password change switches to ChangePage instead of showing the message.
-var taken=await client.Open(name.Text,pass.Password,remember.IsChecked==true);api?.Dispose();api=client;vault.Save("session",taken);await Begin();}catch(Declined d){if(d.Code==409&&d.Text.Contains("비밀번호 변경이 필요"))ChangePage();else Tell(d.Message);}finally{if(client!=api)client?.Dispose();login.IsEnabled=true;}}),true);login.IsDefault=true;login.MinHeight=56;login.FontSize=19;
+var taken=await client.Open(name.Text,pass.Password,remember.IsChecked==true);api?.Dispose();api=client;vault.Save("session",taken);await Begin();}catch(Declined d){if(d.Code==409&&d.Message.Contains("비밀번호 변경이 필요"))ChangePage();else Tell(d.Message);}finally{if(client!=api)client?.Dispose();login.IsEnabled=true;}}),true);login.IsDefault=true;login.MinHeight=56;login.FontSize=19;
 // expose practice path.
 var heading=Text("기사 로그인",26,Ink,true);heading.Margin=new Thickness(4,2,4,15);
 var practice=Flat("수거 연습하기",null,Green);
@@ -184,11 +184,11 @@ change.IsVisibleChanged+= (s,e)=>{if(change.Visibility!=Visibility.Visible){next
 void ChangePage(){change.Visibility=Visibility.Visible;Tell("비밀번호 변경이 필요합니다. 새 비밀번호를 두 번 입력하세요.");next.Focus();}
 var column=Stack(heading,Text("기사 아이디",16,Soft,false),name,Text("비밀번호",16,Soft,false),pass,change,remember,login,practice,choices);
 var card=Box(column,White,26);
-Image home=Picture("logo.png",148);home.HorizontalAlignment=HorizontalAlignment.Left;
-Image trip=Picture("truck.png",double.NaN);trip.Margin=new Thickness(0);
-var brand=Pair(home,Text("현장 수거",18,Ink,true));
+Image logo=Picture("logo.png",148);logo.HorizontalAlignment=HorizontalAlignment.Left;
+Image truck=Picture("truck.png",double.NaN);truck.Margin=new Thickness(0);
+var brand=Pair(logo,Text("현장 수거",18,Ink,true));
 brand.Margin=new Thickness(20,11,20,11);
-var side=Stack(brand,trip);
+var side=Stack(brand,truck);
 side.VerticalAlignment=VerticalAlignment.Center;
 var layout=new Grid();layout.ColumnDefinitions.Add(new ColumnDefinition());layout.ColumnDefinitions.Add(new ColumnDefinition());layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
 Add(layout,side);Grid.SetColumn(Add(layout,card),1);

@@ -11,11 +11,11 @@ internal partial class Shell : Window
 {
   // Remembers each screen's position, search text and folded categories.
   sealed class ListPosition { public double offset; public string query = ""; public readonly HashSet<long> expanded = new HashSet<long>(); }
-  // Thrown by Catch when no network interface is up; Run shows it as a connection message.
+  // Thrown by RequireNetwork when no network interface is up; Run shows it as a connection message.
   sealed class NoSignal : System.Exception { }
   // Stops an action before it is tried while the device is offline; practising alone needs no
   // network unless evenInPractice is set.
-  void Catch(bool evenInPractice) { if ((evenInPractice || !Demo) && !NetworkInterface.GetIsNetworkAvailable()) throw new NoSignal(); }
+  void RequireNetwork(bool evenInPractice) { if ((evenInPractice || !Demo) && !NetworkInterface.GetIsNetworkAvailable()) throw new NoSignal(); }
 }
 internal enum MainTab { Visits, History, Queue, Profile }
 }

@@ -41,14 +41,14 @@ partial class Shell : Window
             Text(ShortName(v), 23, Ink, true),
             Text(v.SelfPickup ? v.Trip : v.Trip + "  ·  수거함 " + v.sites + "개", 16, Soft));
         PlaceTools(head, v);
-        var topAct = Stack(Box(head, White, 14));
+        var left = Stack(Box(head, White, 14));
         var right = Stack();
         var page = new Grid();
         page.ColumnDefinitions.Add(new ColumnDefinition());
         page.ColumnDefinitions.Add(new ColumnDefinition());
         page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        Add(page, topAct);
+        Add(page, left);
         Grid.SetColumn(Add(page, right), 1);
         var scroll = Scroll(page);
         // Keeps the right column between 360 and 470 wide: at 1000 wide, 1000*.5-18 = 482 is
@@ -78,7 +78,7 @@ partial class Shell : Window
                 Add(head, Fold("수거 보류 · 취소", Row(
                     Btn("수거 보류", () => Change(v, "held"), false, Red),
                     Btn("수거 취소", () => Change(v, "cancelled"), false, Red)), false));
-            else Add(topAct, Row(
+            else Add(left, Row(
                 Text(v.visitState == "held" ? "수거 보류" : "수거 취소", 17, Red),
                 Btn("방문 다시 열기", () => Change(v, "open"))));
         }
@@ -89,20 +89,20 @@ partial class Shell : Window
 
         // Sets the guidance line from the draft; it shows only while editing, and only when zero
         // was confirmed or no lines exist. HandoverPad calls it again through its idle timer.
-        void Rule()
+        void Guide()
         {
             instruction.Text = edit ? (t.zero ? "0대 확인을 선택했습니다" : t.lines.Count == 0 ? "“품목 등록”을 눌러 수거 품목이나 0대를 입력하세요" : "") : "";
             instruction.Visibility = instruction.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
-        Rule();
+        Guide();
 
         UniformGrid foot;
         if (open)
         {
             // Counts distinct products and total units: lines (A,2), (A,1) and (B,3) give 2
             // products and 6 units.
-            int reused = t.lines.Select(l => l.product).Distinct().Count(), units = t.lines.Sum(l => l.qty);
-            var summary = Text(reused + "품목   ·   총 " + units + "대", 19, Green, true);
+            int products = t.lines.Select(l => l.product).Distinct().Count(), units = t.lines.Sum(l => l.qty);
+            var summary = Text(products + "품목   ·   총 " + units + "대", 19, Green, true);
             var btn = Btn(v.Done ? "품목 수정" : "품목 등록", () => Items(v, t), true);
             btn.MinWidth = 146; btn.MinHeight = 56;
             btn.FontSize = 18;
@@ -144,12 +144,12 @@ partial class Shell : Window
                 var status = Stack(Text(rejected ? "수정 반려  ·  " + v.units + "대 유지" : "사무실 검토 중  ·  현재 " + v.units + "대", 17, rejected ? Red : Ink, true));
                 if (v.requestedChanges?.Length > 0)
                     Add(status, Fold("요청한 수량 보기", ChangeRows(v.requestedChanges), false));
-                Add(topAct, Box(status, rejected ? "#FCEAE7" : "#FFF0D5", 9));
+                Add(left, Box(status, rejected ? "#FCEAE7" : "#FFF0D5", 9));
             }
-            Add(topAct, Box(col, White, 14));
+            Add(left, Box(col, White, 14));
 
             if (v.Done)
-                Add(topAct, Text(v.Locked ? "확인 전용 내역입니다." : v.measured.HasValue ? "무게 등록 후에는 사무실에서 수정 요청을 검토합니다." : "수량 수정 시 기존 서명은 유지됩니다.", 16, Soft));
+                Add(left, Text(v.Locked ? "확인 전용 내역입니다." : v.measured.HasValue ? "무게 등록 후에는 사무실에서 수정 요청을 검토합니다." : "수량 수정 시 기존 서명은 유지됩니다.", 16, Soft));
             else if (edit)
             {
                 if (needSign)
@@ -162,14 +162,14 @@ partial class Shell : Window
                 if (t.reuse) { Add(sign, Text(t.handoverName + "   ·   이전 서명 사용", 17, Green, true)); Add(sign, Btn("새로 받기", () => { t.reuse = false; Detail(v, t); })); }
                 else
                 {
-                    var nm = nameField = Input(t.handoverName);
+                    nameField = Input(t.handoverName);
                     // The name is stored trimmed and capped at 30 characters.
-                    nm.MaxLength = 30; nm.TextChanged += (s, e) => t.handoverName = nm.Text.Trim();
-                    Add(sign, nm); Add(sign, HandoverPad(v, t, Rule, scroll, nm));
+                    nameField.MaxLength = 30; nameField.TextChanged += (s, e) => t.handoverName = nameField.Text.Trim();
+                    Add(sign, nameField); Add(sign, HandoverPad(v, t, Guide, scroll, nameField));
                     // Offered only when the previous handover is marked for automatic reuse;
-                    // usePrevious restores it and the screen is rebuilt.
+                    // UsePrevious restores it and the screen is rebuilt.
                     if (v.previousHandover?.autoReuse ?? false)
-                        Add(sign, Flat("등록된 서명으로 돌아가기", () => { t.usePrevious(); Detail(v, t); }, Green));
+                        Add(sign, Flat("등록된 서명으로 돌아가기", () => { t.UsePrevious(); Detail(v, t); }, Green));
                 }
                 Add(right, Box(sign, White, 14));
             }

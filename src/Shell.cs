@@ -69,7 +69,7 @@ namespace Obnotia.Driver {
         readonly DesktopShortcut shortcut;
         bool offerShortcut;
         ContentControl releaseSlot;
-        bool profileSlot;
+        bool onProfile;
         /// <summary>
         /// Starts at `DateTime.MinValue`, so the first activation checks at once; each check then
         /// pushes it five minutes ahead.
@@ -660,10 +660,10 @@ namespace Obnotia.Driver {
             // A snapshot is taken only if the bin has none, so repeated resets keep the earliest
             // state for undo. The bin's lines and done flag are then removed and the search is
             // cleared.
-            reset.Click += (_,__) => { if(!undoBySite.ContainsKey(site)) undoBySite[site]=(t.lines.Where(x=>x.site==site).Select(Copy).ToArray(), v.done.Contains(site), cat); t.lines.RemoveAll(x=>x.site==site); v.done.Remove(site); search.Text=""; search.Focus(); draw(false); };
+            reset.Click += (_,__) => { if(!undoBySite.ContainsKey(site)) undoBySite[site]=(t.lines.Where(x=>x.site==site).Select(Copy).ToArray(), v.doneSites.Contains(site), cat); t.lines.RemoveAll(x=>x.site==site); v.doneSites.Remove(site); search.Text=""; search.Focus(); draw(false); };
             // Restores the bin's lines, done flag and category, then discards the snapshot, so
             // undo works once per reset.
-            undo.Click += (_,__) => { if(!undoBySite.ContainsKey(site)) return; var old=undoBySite[site]; undoBySite.Remove(site); t.lines.RemoveAll(x=>x.site==site); t.lines.AddRange(old.rows); if(old.wasDone) v.done.Add(site); else v.done.Remove(site); cat=old.cat; searchBox.Focus(); draw(false); };
+            undo.Click += (_,__) => { if(!undoBySite.ContainsKey(site)) return; var old=undoBySite[site]; undoBySite.Remove(site); t.lines.RemoveAll(x=>x.site==site); t.lines.AddRange(old.rows); if(old.wasDone) v.doneSites.Add(site); else v.doneSites.Remove(site); cat=old.cat; searchBox.Focus(); draw(false); };
 
             var footer = Stack(bottomBins, Pair(counts, Inline(undo, next)));
             footer.Margin = new Thickness(0,4,0,0);

@@ -46,7 +46,7 @@ public class OfficeTests : IDisposable {
     public async Task PasswordChangeIsAskedForThenSignsInWithTheNewPasswordOnly() {
         var asked = await Assert.ThrowsAsync<Declined>(() => new Api(false).Open("lee02", "abcd", false));
         Assert.Equal(409, asked.Code);
-        Assert.Contains("비밀번호 변경이 필요", asked.Text);
+        Assert.Contains("비밀번호 변경이 필요", asked.Message);
         var api = new Api(false);
         await api.Change("lee02", "abcd", "wxyz");
         Assert.Equal(2, (await api.Open("lee02", "abcd", true)).driver);
