@@ -146,7 +146,7 @@ class Draft {
     /// within 1..sites, quantities 1..9999, and known products.
     /// </summary>
     internal string Request(Board board, Visit v) {
-        if ((awaitingDriver && !v.Done && string.IsNullOrEmpty(board.driverSignatureId))) throw new Notice("기사 서명을 등록한 뒤 보내 주세요.");
+        if (awaitingDriver && !v.Done && string.IsNullOrEmpty(board.driverSignatureId)) throw new Notice("기사 서명을 등록한 뒤 보내 주세요.");
         if (v.Locked || v.visitState != "open" || v.receipt != receipt || v.editVersion != version) throw new Notice("배정이 변경됐습니다. 목록을 새로고침하세요.");
         if (string.IsNullOrWhiteSpace(v.vehicle)) throw new Notice("사무실에 차량 등록을 요청하세요.");
         if (lines.Count == 0 && !zero) throw new Notice("품목을 선택하거나 수거 0대를 확인하세요.");
@@ -224,8 +224,8 @@ class Api : IDisposable {
                 // The login reply's device cookie is copied onto the driver-specific path so the
                 // jar sends it on later /api/field/{driver} calls and SignIn can read it back from
                 // there.
-                if (path == "/api/android/login" && value is Reply) {
-                    var reply = (Reply)(object)value; IEnumerable<string> cookies;
+                if (path == "/api/android/login" && value is Reply reply) {
+                    IEnumerable<string> cookies;
                     if (reply.driver > 0 && res.Headers.TryGetValues("Set-Cookie", out cookies)) { var uri = new Uri(origin + "/api/field/"+reply.driver); foreach (var c in cookies.Where(v => v.StartsWith("obnotia-device=", StringComparison.OrdinalIgnoreCase))) jar.SetCookies(uri, c); }
                 }
                 return value;
@@ -282,7 +282,7 @@ class Api : IDisposable {
         var reply = await Call<Reply>(Path + (item.edit ? "/edit" : "/receipts"), item.body);
         // Edits must come back pending or approved. Receipts must echo the payload id, compared
         // case-insensitively. Anything else is treated as a transport failure.
-        if ((item.edit ? (reply.status != "pending" && reply.status != "approved") : !string.Equals(reply.id, Json.Parse<Reply>(item.body).id, StringComparison.OrdinalIgnoreCase))) throw new HttpRequestException();
+        if (item.edit ? (reply.status != "pending" && reply.status != "approved") : !string.Equals(reply.id, Json.Parse<Reply>(item.body).id, StringComparison.OrdinalIgnoreCase)) throw new HttpRequestException();
     }
     public void Dispose() { client.Dispose(); }
 }

@@ -133,7 +133,7 @@ private static string Hash(string file) {
     using (FileStream stream = File.OpenRead(file))
     using (SHA256 sha = SHA256.Create()) {
         return Convert.ToBase64String(
-            sha.ComputeHash((Stream)stream));
+            sha.ComputeHash(stream));
     }
 }
 private static string ShortcutFile(string path, string target = null) {

@@ -111,8 +111,8 @@ namespace Obnotia.Driver
             // Only stops still in the "open" visit state count toward the summary totals. Held or
             // cancelled stops stay listed but are not counted.
             var work = active.Where(v => v.visitState == "open").ToList();
-            System.Windows.UIElement summary = history
-                ? (System.Windows.UIElement)Box(Pair(Text("수거 완료 " + work.Count(v => v.Done) + "곳", 18, Ink, true), Text("총 " + work.Sum(v => v.units) + "대", 20, Green, true)), Pale, 12)
+            var summary = history
+                ? Box(Pair(Text("수거 완료 " + work.Count(v => v.Done) + "곳", 18, Ink, true), Text("총 " + work.Sum(v => v.units) + "대", 20, Green, true)), Pale, 12)
                 : Overview(work.Count, work.Count(v => v.Done), work.Count(v => !v.Done && Waiting(v) == null), work.Sum(v => v.units));
             Add(outer, summary);
             Add(outer, searchBox);
@@ -238,7 +238,7 @@ namespace Obnotia.Driver
                 new Border { Height = 1, Background = Color(LineColor), Margin = new Thickness(11, 0, 11, 0) },
                 shortcut?.PointsHere == true ? setting("Truck", "바탕 화면 바로가기 위치 보기", FindShortcut) : setting("Truck", "바탕 화면 바로가기 만들기", delegate { CreateShortcut(Profile); }));
             var settings = Box(settingsBody, White, 5);
-            var body = Stack(Box(identity, White, 20), settings, Pair(Text("현장 수거  ·  Windows  " + typeof(Shell).Assembly.GetName().Version.ToString(3), 14, Soft),
+            var body = Stack(Box(identity, White, 20), settings, Pair(Text("현장 수거  ·  Windows  " + Installed.ToString(3), 14, Soft),
                 Flat(Demo ? "연습 끝내기" : "로그아웃", Logout, Red)));
             body.MaxWidth = 720; body.Margin = new Thickness(0, 8, 0, 0);
             Screen("내 정보", Scroll(body), () => Home(), "", null, MainTab.Profile);
@@ -284,8 +284,7 @@ namespace Obnotia.Driver
             // `collected` counts as zero, so a done visit with units and no lines is also refused.
             if (v.Done && (v.collected ?? Array.Empty<Collected>()).Sum(l => l.qty) != v.units) { Tell("수거 내역을 불러오지 못했습니다. 목록을 새로고침하세요."); return; }
             var key = v.id.ToString();
-            Draft d, existing;
-            d = state.drafts.TryGetValue(key, out existing) ? existing : Draft.For(v);
+            var d = state.drafts.TryGetValue(key, out var existing) ? existing : Draft.For(v);
             // A reused handover name is kept only while the previous handover still allows
             // auto-reuse under the same name. Otherwise both the flag and the name are cleared.
             if (d.reuse && (v.previousHandover?.autoReuse != true || v.previousHandover.name != d.handoverName))

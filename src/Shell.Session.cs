@@ -92,7 +92,7 @@ releaseSlot=null;onProfile=profile;
 // The release strip appears on offer or profile pages, but on pages with a bar only for real,
 // non-practice accounts; in demo, short-circuiting keeps api.User from being read.
 if((offer||profile)&&(bar==null||(!Demo&&!api.User.practice))){releaseSlot=new ContentControl{HorizontalContentAlignment=HorizontalAlignment.Stretch};RenderRelease();content=Frame(releaseSlot,content);}
-panel.Content=bar==null?(UIElement)content:Frame(bar,content);Tell(msg);}
+panel.Content=bar==null?content:Frame(bar,content);Tell(msg);}
 void Screen(string title,UIElement content,Action back=null,string message="",Func<bool> canLeave=null,MainTab? tab=null){var nav=new DockPanel();bool home=back==null;
 Image logo=Picture("logo.png",124);logo.Margin=new Thickness(0);
 AutomationProperties.SetName(logo,"OBNOTIA");
