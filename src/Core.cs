@@ -82,10 +82,6 @@ class Visit {
     internal bool SelfPickup { get { return kind == "제조사"; } }
     internal string WorkName { get { return SelfPickup ? "자가회수" : "소형가전"; } }
     /// <summary>
-    /// The daily-round segment appears only when dailyRound is positive; day and vehicle are always
-    /// included.
-    /// </summary>
-    /// <summary>
     /// History keeps the stops that were tried: done, or no longer open (held or cancelled).
     /// </summary>
     internal bool Attempted { get { return Done || visitState != "open"; } }
@@ -93,6 +89,10 @@ class Visit {
     /// Bins the counting page marks done; kept on the device only while the page is open.
     /// </summary>
     internal readonly HashSet<int> doneSites = new HashSet<int>();
+    /// <summary>
+    /// The daily-round segment appears only when dailyRound is positive; day and vehicle are always
+    /// included.
+    /// </summary>
     internal string Trip { get { return day + (dailyRound > 0 ? "  ·  " + dailyRound + "회차" : "") + "  ·  " + vehicle; } }
 }
 class Board { public Info[] drivers; public Visit[] stops; public long[] purgedStops; public Product[] products; public string driverSignatureId; }

@@ -9,7 +9,7 @@ namespace Obnotia.Driver
 {
 internal partial class Shell : Window
 {
-  // Remembers each screen's position, search text and folded categories.
+  // Remembers each list's scroll position, search text and the rounds folded open.
   sealed class ListPosition { public double offset; public string query = ""; public readonly HashSet<long> expanded = new HashSet<long>(); }
   // Thrown by RequireNetwork when no network interface is up; Run shows it as a connection message.
   sealed class NoSignal : System.Exception { }
