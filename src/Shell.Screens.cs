@@ -197,7 +197,6 @@ namespace Obnotia.Driver
                 if (d.HasValue)
                 {
                     date.Text = d.Value.ToString("yyyy-MM-dd");
-                    return;
                 }
             };
             Action choose = delegate
